@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Http;
+using Xunit;
+
+namespace Http.Tests
+{
+    // Each test starts the stand-in web server on a free port, serving a temporary folder.
+    public class HttpTests : IDisposable
+    {
+        private string m_strFolder = Directory.CreateTempSubdirectory().FullName;
+        private string m_strUrl;
+        private HttpServer.Server m_server;
+        private byte[] m_served = new byte[10000];
+        private List<DownStatusEvent> m_events = new List<DownStatusEvent>();
+        private CHttp m_http = new CHttp();
+
+        public HttpTests()
+        {
+            TcpListener port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            m_strUrl = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            m_server = new HttpServer.Server(m_strUrl, m_strFolder);
+            new Random(1).NextBytes(m_served);
+            File.WriteAllBytes(Path.Combine(m_strFolder, "data.bin"), m_served);
+            m_http.DownStatus += (sender, e) => m_events.Add(new DownStatusEvent { m_TotalByte = e.m_TotalByte, m_CurrentPos = e.m_CurrentPos });
+        }
+
+        public void Dispose()
+        {
+            m_server.Stop();
+            Directory.Delete(m_strFolder, true);
+        }
+
+        private string Save(string strName)
+        {
+            return Path.Combine(m_strFolder, strName);
+        }
+
+        private void PauseAfterFirstChunk()
+        {
+            bool bPaused = false;
+            m_http.DownStatus += (sender, e) =>
+            {
+                if (!bPaused && e.m_CurrentPos > 0)
+                {
+                    bPaused = true;
+                    m_http.Pause();
+                }
+            };
+        }
+
+        [Fact]
+        public void DownloadArrivesWithFinalProgress()
+        {
+            Assert.Equal(0, m_http.HttpGetData(m_strUrl + "data.bin", Save("out.bin")));
+            Assert.Equal(m_served, File.ReadAllBytes(Save("out.bin")));
+            DownStatusEvent last = m_events[m_events.Count - 1];
+            Assert.Equal(m_served.Length, last.m_CurrentPos);
+            Assert.Equal(m_served.Length, last.m_TotalByte);
+        }
+
+        [Fact]
+        public void ResumeCompletesSavedPart()
+        {
+            File.WriteAllBytes(Save("out.bin"), m_served[..4000]);
+            Assert.Equal(0, m_http.HttpGetData(m_strUrl + "data.bin", Save("out.bin"), true));
+            Assert.Equal(m_served, File.ReadAllBytes(Save("out.bin")));
+        }
+
+        [Fact]
+        public void PostDataSavesReply()
+        {
+            Assert.Equal(0, m_http.HttpPostData(m_strUrl + "form", "A=B&D=E", Save("out.txt")));
+            Assert.Equal("A=B&D=E", File.ReadAllText(Save("out.txt")));
+        }
+
+        [Fact]
+        public void PostFileSavesReplyAndCannotContinue()
+        {
+            Assert.Equal(0, m_http.HttpPostFile(m_strUrl + "upload", Save("data.bin"), Save("out.bin")));
+            Assert.Equal(m_served, File.ReadAllBytes(Save("out.bin")));
+            Assert.Equal(-1, m_http.Continue());
+        }
+
+        [Fact]
+        public void PauseThenContinueCompletesDownload()
+        {
+            PauseAfterFirstChunk();
+            Assert.Equal(0, m_http.HttpGetData(m_strUrl + "data.bin", Save("out.bin")));
+            Assert.InRange(new FileInfo(Save("out.bin")).Length, 1, m_served.Length - 1);
+            Assert.Equal(0, m_http.Continue());
+            Assert.Equal(m_served, File.ReadAllBytes(Save("out.bin")));
+        }
+
+        [Fact]
+        public void SetEventHandsOnTheEvent()
+        {
+            DownStatusEvent given = new DownStatusEvent { m_TotalByte = 5, m_CurrentPos = 3 };
+            DownStatusEvent received = null;
+            m_http.DownStatus += (sender, e) => received = e;
+            Assert.Equal(0, m_http.SetEvent(given));
+            Assert.Same(given, received);
+        }
+
+        [Fact]
+        public void ErrorPathsAnswerTheirCodes()
+        {
+            Assert.Equal(1, m_http.HttpGetData("", Save("out.bin")));
+            Assert.Equal(1, m_http.HttpGetData(m_strUrl + "data.bin", ""));
+            Assert.Equal(1, m_http.HttpPostData("", "A=B", Save("out.bin")));
+            Assert.Equal(1, m_http.HttpPostData(m_strUrl, "A=B", ""));
+            Assert.Equal(1, m_http.HttpPostFile("", Save("data.bin"), Save("out.bin")));
+            Assert.Equal(1, m_http.HttpPostFile(m_strUrl, Save("data.bin"), ""));
+            Assert.Equal(3, m_http.HttpPostFile(m_strUrl, Save("missing.bin"), Save("out.bin")));
+            Assert.Equal(2, m_http.HttpGetData(m_strUrl + "data.bin", Save("no/such/folder/out.bin")));
+            Assert.Equal(2, m_http.HttpGetData(m_strUrl + "missing.bin", Save("out.bin")));
+        }
+    }
+}
