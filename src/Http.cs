@@ -125,9 +125,7 @@ namespace Http
                     webRequst.Method = "POST";
                     webRequst.ContentType = "application/x-www-form-urlencoded";
                     webRequst.ContentLength = data.Length;
-                    // OpenOrCreate keeps old content past the new length. If the earlier file was
-                    // longer, its tail stays after the freshly written bytes.
-                    file = new FileStream(strSaveFileName, FileMode.OpenOrCreate, FileAccess.Write);
+                    file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
                 }
                 catch (System.Exception exp)
                 {
@@ -286,7 +284,7 @@ namespace Http
                 webRequst.ContentType = "application/x-www-form-urlencoded";
                 webRequst.ContentLength = data.Length;
                 //创建本地文件写入流
-                file = new FileStream(strSaveFileName, FileMode.OpenOrCreate, FileAccess.Write);
+                file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
             }
             catch (System.Exception exp)
             {
@@ -409,7 +407,7 @@ namespace Http
                 //创建本地文件写入流
                 try
                 {
-                    file = new FileStream(strSaveFileName, FileMode.OpenOrCreate, FileAccess.Write);
+                    file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
                 }
                 catch (System.Exception exp)
                 {

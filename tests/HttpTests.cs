@@ -66,6 +66,14 @@ namespace Http.Tests
         }
 
         [Fact]
+        public void DownloadOverLongerFileLeavesOnlyTheReply()
+        {
+            File.WriteAllBytes(Save("out.bin"), new byte[20000]);
+            Assert.Equal(0, m_http.HttpGetData(m_strUrl + "data.bin", Save("out.bin")));
+            Assert.Equal(m_served, File.ReadAllBytes(Save("out.bin")));
+        }
+
+        [Fact]
         public void ResumeCompletesSavedPart()
         {
             File.WriteAllBytes(Save("out.bin"), m_served[..4000]);
