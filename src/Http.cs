@@ -105,9 +105,8 @@ namespace Http
                     file = new FileStream(strSaveFileName, FileMode.Append, FileAccess.Write);
                     lPos = file.Position;
                     // Resume offset is the local file's current length, because Append mode places
-                    // Position at the end. The cast to int limits the range start to int.MaxValue
-                    // bytes; a longer file would wrap on the cast.
-                    webRequst.AddRange((int)lPos);
+                    // Position at the end.
+                    webRequst.AddRange(lPos);
                     
                 }
                 catch (System.Exception exp)
@@ -142,8 +141,8 @@ namespace Http
                 //开始请求
                 HttpWebResponse response = (HttpWebResponse)webRequst.GetResponse();
                 // Any non-OK status is accepted on a fresh request; only a resume insists on OK or
-                // PartialContent. On a resume, an OK reply carries the whole body from byte zero
-                // and is still appended after the saved bytes.
+                // PartialContent. On a resume, an OK reply carries the whole body from byte zero, so
+                // it replaces the saved bytes.
                 if (response.StatusCode.ToString() != "OK")
                 {
                     if (bContinue && response.StatusCode.ToString() != "PartialContent")
@@ -155,6 +154,12 @@ namespace Http
                             file.Close();
                         return 1;
                     }
+                }
+                else if (bContinue)
+                {
+                    file.Close();
+                    file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
+                    lPos = 0;
                 }
                 //get total byte
                 long lTotalByte = response.ContentLength;
@@ -395,7 +400,7 @@ namespace Http
                     //创建本地文件写入流
                     file = new FileStream(strSaveFileName, FileMode.Append, FileAccess.Write);
                     lPos = file.Position;
-                    webRequst.AddRange((int)lPos);
+                    webRequst.AddRange(lPos);
                 }
                 catch (System.Exception exp)
                 {
@@ -426,6 +431,14 @@ namespace Http
                             file.Close();
                         return 1;
                     }
+                }
+                else if (bContinue)
+                {
+                    // A server without range support answers OK with the whole body, which
+                    // replaces the saved bytes.
+                    file.Close();
+                    file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
+                    lPos = 0;
                 }
                 //get total byte
                 long lTotalByte = response.ContentLength;

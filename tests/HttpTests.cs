@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -104,6 +105,47 @@ namespace Http.Tests
             Assert.InRange(new FileInfo(Save("out.bin")).Length, 1, m_served.Length - 1);
             Assert.Equal(0, m_http.Continue());
             Assert.Equal(m_served, File.ReadAllBytes(Save("out.bin")));
+        }
+
+        [Fact]
+        public void PauseThenContinueOfPostSavesWholeReply()
+        {
+            string strData = "A=" + string.Join(",", Enumerable.Range(0, 2000));
+            PauseAfterFirstChunk();
+            Assert.Equal(0, m_http.HttpPostData(m_strUrl + "form", strData, Save("out.txt")));
+            Assert.InRange(new FileInfo(Save("out.txt")).Length, 1, strData.Length - 1);
+            Assert.Equal(0, m_http.Continue());
+            Assert.Equal(strData, File.ReadAllText(Save("out.txt")));
+            Assert.Equal(strData.Length, m_events[m_events.Count - 1].m_TotalByte);
+        }
+
+        [Fact]
+        public void ResumePast2GiBCompletesTheTail()
+        {
+            long lSize = (1L << 31) + 4096 + m_served.Length;
+            using (FileStream served = new FileStream(Save("big.bin"), FileMode.Create))
+            {
+                served.SetLength(lSize);
+                served.Position = lSize - m_served.Length;
+                served.Write(m_served);
+            }
+            using (FileStream saved = new FileStream(Save("out.bin"), FileMode.Create))
+                saved.SetLength(lSize - m_served.Length);
+            // A reply that does not start at the saved length is paused at once.
+            m_http.DownStatus += (sender, e) =>
+            {
+                if (e.m_CurrentPos > 0 && e.m_CurrentPos < lSize - m_served.Length)
+                    m_http.Pause();
+            };
+            Assert.Equal(0, m_http.HttpGetData(m_strUrl + "big.bin", Save("out.bin"), true));
+            using (FileStream saved = File.OpenRead(Save("out.bin")))
+            {
+                Assert.Equal(lSize, saved.Length);
+                byte[] tail = new byte[m_served.Length];
+                saved.Position = lSize - m_served.Length;
+                saved.ReadExactly(tail);
+                Assert.Equal(m_served, tail);
+            }
         }
 
         [Fact]
