@@ -85,6 +85,7 @@ namespace Http
             m_bPost = true;
             long lPos = 0;
             Stream streamResponse=null;
+            HttpWebResponse response = null;
             FileStream file = null;
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             // Form data is encoded as ASCII, so any non-ASCII character turns into '?' and must be
@@ -139,7 +140,7 @@ namespace Http
                 newStream.Write(data, 0, data.Length);
                 newStream.Close();
                 //开始请求
-                HttpWebResponse response = (HttpWebResponse)webRequst.GetResponse();
+                response = (HttpWebResponse)webRequst.GetResponse();
                 // Any non-OK status is accepted on a fresh request; only a resume insists on OK or
                 // PartialContent. On a resume, an OK reply carries the whole body from byte zero, so
                 // it replaces the saved bytes.
@@ -150,6 +151,7 @@ namespace Http
                         System.Diagnostics.Trace.WriteLine(response.Headers);
                         System.Diagnostics.Trace.WriteLine(response.StatusCode + "," + response.StatusDescription);
 
+                        response.Close();
                         if (file != null)
                             file.Close();
                         return 1;
@@ -183,6 +185,7 @@ namespace Http
                 {
                     evt.m_bPause = m_bPause;
                     DownStatus(this, evt);
+                    response.Close();
                     if (file != null)
                         file.Close();
                     return 0;
@@ -239,6 +242,10 @@ namespace Http
             }
             catch (System.Exception exp)
             {
+                if (response != null)
+                    response.Close();
+                if (file != null)
+                    file.Close();
                 return 2;
             }
             return 0;
@@ -257,6 +264,7 @@ namespace Http
             m_bPost = true;
 
             Stream streamResponse = null;
+            HttpWebResponse response = null;
             FileStream file = null;
             FileStream fileSend = null;
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
@@ -304,9 +312,10 @@ namespace Http
                 newStream.Write(data, 0, data.Length);
                 newStream.Close();
                 //开始请求
-                HttpWebResponse response = (HttpWebResponse)webRequst.GetResponse();
+                response = (HttpWebResponse)webRequst.GetResponse();
                 if (response.StatusCode.ToString() != "OK")
                 {
+                        response.Close();
                         if (file != null)
                             file.Close();
                         return 1;
@@ -362,6 +371,10 @@ namespace Http
             }
             catch (System.Exception exp)
             {
+                if (response != null)
+                    response.Close();
+                if (file != null)
+                    file.Close();
                 return 2;
             }
             return 0;
@@ -387,6 +400,7 @@ namespace Http
             long lPos = 0;//设置断点
 
             Stream streamResponse = null;
+            HttpWebResponse response = null;
             FileStream file = null;
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
 
@@ -422,11 +436,12 @@ namespace Http
             try
             {
                 //开始请求
-                HttpWebResponse response = (HttpWebResponse)webRequst.GetResponse();
+                response = (HttpWebResponse)webRequst.GetResponse();
                 if (response.StatusCode.ToString() != "OK")
                 {
                     if (bContinue && response.StatusCode.ToString() != "PartialContent")
                     {
+                        response.Close();
                         if (file != null)
                             file.Close();
                         return 1;
@@ -454,6 +469,7 @@ namespace Http
                 {
                     evt.m_bPause = m_bPause;
                     DownStatus(this, evt);
+                    response.Close();
                     if (file != null)
                         file.Close();
                     return 0;
@@ -505,6 +521,10 @@ namespace Http
             }
             catch (System.Exception exp)
             {
+                if (response != null)
+                    response.Close();
+                if (file != null)
+                    file.Close();
                 return 2;
             }
             return 0;

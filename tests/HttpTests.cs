@@ -169,6 +169,13 @@ namespace Http.Tests
             Assert.Equal(3, m_http.HttpPostFile(m_strUrl, Save("missing.bin"), Save("out.bin")));
             Assert.Equal(2, m_http.HttpGetData(m_strUrl + "data.bin", Save("no/such/folder/out.bin")));
             Assert.Equal(2, m_http.HttpGetData(m_strUrl + "missing.bin", Save("out.bin")));
+            // With no DownStatus handler each transfer fails, and leaves its save file closed.
+            CHttp unwatched = new CHttp();
+            Assert.Equal(2, unwatched.HttpGetData(m_strUrl + "data.bin", Save("get.bin")));
+            Assert.Equal(2, unwatched.HttpPostData(m_strUrl + "form", "A=B", Save("post.txt")));
+            Assert.Equal(2, unwatched.HttpPostFile(m_strUrl + "upload", Save("data.bin"), Save("upload.bin")));
+            foreach (string strName in new[] { "get.bin", "post.txt", "upload.bin" })
+                new FileStream(Save(strName), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }
