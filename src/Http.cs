@@ -19,7 +19,7 @@ namespace Http
         public long m_CurrentPos;
         public bool m_bPause;
     }
-    public delegate void DownStatusEventHandler(object serder, DownStatusEvent e);
+    public delegate void DownStatusEventHandler(object sender, DownStatusEvent e);
     public class CHttp
     {
         public string m_strUrl = "";
@@ -92,22 +92,22 @@ namespace Http
             // percent-encoded by the caller.
             byte[] data = encoding.GetBytes(strData);
 
-            HttpWebRequest webRequst= null;
+            HttpWebRequest webRequest= null;
             if (bContinue)
             {
                 //设置POST请求
                 try
                 {
-                    webRequst = (HttpWebRequest)HttpWebRequest.Create(strUrl);
-                    webRequst.Method = "POST";
-                    webRequst.ContentType = "application/x-www-form-urlencoded";
-                    webRequst.ContentLength = data.Length;
+                    webRequest = (HttpWebRequest)HttpWebRequest.Create(strUrl);
+                    webRequest.Method = "POST";
+                    webRequest.ContentType = "application/x-www-form-urlencoded";
+                    webRequest.ContentLength = data.Length;
                     //创建本地文件写入流
                     file = new FileStream(strSaveFileName, FileMode.Append, FileAccess.Write);
                     lPos = file.Position;
                     // Resume offset is the local file's current length, because Append mode places
                     // Position at the end.
-                    webRequst.AddRange(lPos);
+                    webRequest.AddRange(lPos);
                     
                 }
                 catch (System.Exception exp)
@@ -121,10 +121,10 @@ namespace Http
                 //创建本地文件写入流
                 try
                 {
-                    webRequst = (HttpWebRequest)HttpWebRequest.Create(strUrl);
-                    webRequst.Method = "POST";
-                    webRequst.ContentType = "application/x-www-form-urlencoded";
-                    webRequst.ContentLength = data.Length;
+                    webRequest = (HttpWebRequest)HttpWebRequest.Create(strUrl);
+                    webRequest.Method = "POST";
+                    webRequest.ContentType = "application/x-www-form-urlencoded";
+                    webRequest.ContentLength = data.Length;
                     file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
                 }
                 catch (System.Exception exp)
@@ -136,11 +136,11 @@ namespace Http
             try
             {
                 //POST的数据包
-                Stream newStream = webRequst.GetRequestStream();
+                Stream newStream = webRequest.GetRequestStream();
                 newStream.Write(data, 0, data.Length);
                 newStream.Close();
                 //开始请求
-                response = (HttpWebResponse)webRequst.GetResponse();
+                response = (HttpWebResponse)webRequest.GetResponse();
                 // Any non-OK status is accepted on a fresh request; only a resume insists on OK or
                 // PartialContent. On a resume, an OK reply carries the whole body from byte zero, so
                 // it replaces the saved bytes.
@@ -269,7 +269,7 @@ namespace Http
             FileStream fileSend = null;
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             byte[] data;
-            HttpWebRequest webRequst = null;
+            HttpWebRequest webRequest = null;
             try
             {
                 //打开文件流
@@ -292,10 +292,10 @@ namespace Http
             {
                 if (fileSend != null)
                     fileSend.Close();
-                webRequst = (HttpWebRequest)HttpWebRequest.Create(strUrl);
-                webRequst.Method = "POST";
-                webRequst.ContentType = "application/x-www-form-urlencoded";
-                webRequst.ContentLength = data.Length;
+                webRequest = (HttpWebRequest)HttpWebRequest.Create(strUrl);
+                webRequest.Method = "POST";
+                webRequest.ContentType = "application/x-www-form-urlencoded";
+                webRequest.ContentLength = data.Length;
                 //创建本地文件写入流
                 file = new FileStream(strSaveFileName, FileMode.Create, FileAccess.Write);
             }
@@ -308,11 +308,11 @@ namespace Http
             try
             {
                 //POST的数据包
-                Stream newStream = webRequst.GetRequestStream();
+                Stream newStream = webRequest.GetRequestStream();
                 newStream.Write(data, 0, data.Length);
                 newStream.Close();
                 //开始请求
-                response = (HttpWebResponse)webRequst.GetResponse();
+                response = (HttpWebResponse)webRequest.GetResponse();
                 if (response.StatusCode.ToString() != "OK")
                 {
                         response.Close();
@@ -405,8 +405,8 @@ namespace Http
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
 
             //设置GET请求
-            HttpWebRequest webRequst = (HttpWebRequest)HttpWebRequest.Create(strUrl);
-            webRequst.Method = "GET";
+            HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(strUrl);
+            webRequest.Method = "GET";
             if (bContinue)
             { //设置断点
                 try
@@ -414,7 +414,7 @@ namespace Http
                     //创建本地文件写入流
                     file = new FileStream(strSaveFileName, FileMode.Append, FileAccess.Write);
                     lPos = file.Position;
-                    webRequst.AddRange(lPos);
+                    webRequest.AddRange(lPos);
                 }
                 catch (System.Exception exp)
                 {
@@ -436,7 +436,7 @@ namespace Http
             try
             {
                 //开始请求
-                response = (HttpWebResponse)webRequst.GetResponse();
+                response = (HttpWebResponse)webRequest.GetResponse();
                 if (response.StatusCode.ToString() != "OK")
                 {
                     if (bContinue && response.StatusCode.ToString() != "PartialContent")
