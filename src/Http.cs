@@ -199,10 +199,10 @@ namespace Http
                 byte[] buf = new byte[1024 + 1];
                 numRead = 0;
                 int num = 0;
-                while ((numRead = streamResponse.Read(buf, 0, (int)step)) > 0)
+                while ((numRead = streamResponse.Read(buf, 0, step)) > 0)
                 {
                     ////写数据到文件的
-                    file.Write(buf, 0, (int)numRead);
+                    file.Write(buf, 0, numRead);
                     ////计算进度
                     System.Diagnostics.Trace.WriteLine("step=" + num + ",byte:" + numRead);
                     num++;
@@ -267,7 +267,6 @@ namespace Http
             HttpWebResponse response = null;
             FileStream file = null;
             FileStream fileSend = null;
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             byte[] data;
             HttpWebRequest webRequest = null;
             try
@@ -341,10 +340,10 @@ namespace Http
                 byte[] buf = new byte[1024 + 1];
                 numRead = 0;
                 int num = 0;
-                while ((numRead = streamResponse.Read(buf, 0, (int)step)) > 0)
+                while ((numRead = streamResponse.Read(buf, 0, step)) > 0)
                 {
                     ////写数据到文件的
-                    file.Write(buf, 0, (int)numRead);
+                    file.Write(buf, 0, numRead);
                     ////计算进度
                     System.Diagnostics.Trace.WriteLine("step=" + num + ",byte:" + numRead);
                     num++;
@@ -402,7 +401,6 @@ namespace Http
             Stream streamResponse = null;
             HttpWebResponse response = null;
             FileStream file = null;
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
 
             //设置GET请求
             HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(strUrl);
@@ -484,10 +482,10 @@ namespace Http
                 numRead = 0;
                 int num = 0;
 
-                while ((numRead = streamResponse.Read(buf, 0, (int)step)) > 0)
+                while ((numRead = streamResponse.Read(buf, 0, step)) > 0)
                 {
                     ////写数据到文件的
-                    file.Write(buf, 0, (int)numRead);
+                    file.Write(buf, 0, numRead);
                     ////计算进度
                     System.Diagnostics.Trace.WriteLine("step=" + num + ",byte:" + numRead);
                     num++;
