@@ -196,7 +196,7 @@ namespace Http
                 //设定读取长度
                 int step = 1024;
                 //读取数据
-                byte[] buf = new byte[1024 + 1];
+                byte[] buf = new byte[step + 1];
                 numRead = 0;
                 int num = 0;
                 while ((numRead = streamResponse.Read(buf, 0, step)) > 0)
@@ -337,7 +337,7 @@ namespace Http
                 //设定读取长度
                 int step = 1024;
                 //读取数据
-                byte[] buf = new byte[1024 + 1];
+                byte[] buf = new byte[step + 1];
                 numRead = 0;
                 int num = 0;
                 while ((numRead = streamResponse.Read(buf, 0, step)) > 0)
@@ -478,7 +478,7 @@ namespace Http
                 //设定读取长度
                 int step = 1024;
                 //读取数据
-                byte[] buf = new byte[1024 + 1];
+                byte[] buf = new byte[step + 1];
                 numRead = 0;
                 int num = 0;
 
